@@ -18,10 +18,10 @@ internal static class Safety {
  public const string Product = "Obravik Supermarket System";
  public static string Full(string path){return Path.GetFullPath(path);}
  /// <summary>
- /// The trailing backslash makes the root a whole directory, so "C:\Programs2" is not inside
+ /// The trailing separator makes the root a whole directory, so "C:\Programs2" is not inside
  /// "C:\Programs", and the root itself does not count as within it.
  /// </summary>
- public static bool Within(string path,string root){return Full(path).StartsWith(Full(root).TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase);}
+ public static bool Within(string path,string root){return Full(path).StartsWith(Full(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase);}
  /// <summary>
  /// Checks the drive root and then each deeper component in turn. A junction anywhere up the chain
  /// is rejected, not only at the final name.
@@ -78,7 +78,7 @@ internal static class Safety {
    // the hash is 64 lowercase hex digits, the path is unique ignoring case, the running total
    // stays within 2 GiB (with checked overflow), the file stays inside payload, no link is on its
    // path, and its size and SHA-256 match.
-   foreach(object value in rows){Dictionary<string,object> row=value as Dictionary<string,object>;if(row==null)throw new InvalidOperationException("Entrada inválida.");BundleEntry e=new BundleEntry();e.Path=Relative(StringField(row,"path"));e.Sha256=StringField(row,"sha256");if(!row.ContainsKey("size"))throw new InvalidOperationException("Falta tamaño.");e.Size=Number(row["size"]);if(!Regex.IsMatch(e.Sha256,"^[0-9a-f]{64}$")||!seen.Add(e.Path))throw new InvalidOperationException("Hash o ruta duplicada inválidos.");bundle.Bytes=checked(bundle.Bytes+e.Size);if(bundle.Bytes>2147483648L)throw new InvalidOperationException("Paquete demasiado grande.");string full=Full(Path.Combine(payload,e.Path.Replace('/','\\')));if(!Within(full,payload))throw new InvalidOperationException("Archivo fuera del paquete.");NoReparse(full);if(!File.Exists(full)||new FileInfo(full).Length!=e.Size||Hash(full)!=e.Sha256)throw new InvalidOperationException("Archivo ausente o alterado: "+e.Path);bundle.Files.Add(e);}
+   foreach(object value in rows){Dictionary<string,object> row=value as Dictionary<string,object>;if(row==null)throw new InvalidOperationException("Entrada inválida.");BundleEntry e=new BundleEntry();e.Path=Relative(StringField(row,"path"));e.Sha256=StringField(row,"sha256");if(!row.ContainsKey("size"))throw new InvalidOperationException("Falta tamaño.");e.Size=Number(row["size"]);if(!Regex.IsMatch(e.Sha256,"^[0-9a-f]{64}$")||!seen.Add(e.Path))throw new InvalidOperationException("Hash o ruta duplicada inválidos.");bundle.Bytes=checked(bundle.Bytes+e.Size);if(bundle.Bytes>2147483648L)throw new InvalidOperationException("Paquete demasiado grande.");string full=Full(Path.Combine(payload,e.Path.Replace('/',Path.DirectorySeparatorChar)));if(!Within(full,payload))throw new InvalidOperationException("Archivo fuera del paquete.");NoReparse(full);if(!File.Exists(full)||new FileInfo(full).Length!=e.Size||Hash(full)!=e.Sha256)throw new InvalidOperationException("Archivo ausente o alterado: "+e.Path);bundle.Files.Add(e);}
    foreach(string required in new[]{"runtime/python.exe","runtime/pythonw.exe","runtime/python312.dll","runtime/python312._pth","bootstrap.py","launch_installed.py","obravik-active-release.json","releases/"+version+"/installation_launcher.py","releases/"+version+"/server.py","releases/"+version+"/desktop_ui.py"})if(!seen.Contains(required))throw new InvalidOperationException("El paquete está incompleto: "+required);
    // Runs after the entries are read, so every file on disk must be one the manifest names. Any
    // extra file fails verification, and so does a link found anywhere under payload.
@@ -105,7 +105,7 @@ internal static class Safety {
    using(FileStream m=new FileStream(marker,FileMode.CreateNew,FileAccess.Write)){byte[] text=Encoding.UTF8.GetBytes("Instalación incompleta: no iniciar.");m.Write(text,0,text.Length);}
    int done=0;
    foreach(BundleEntry e in bundle.Files){
-     string src=Path.Combine(bundle.Root,"payload",e.Path.Replace('/','\\'));string dst=Full(Path.Combine(target,e.Path.Replace('/','\\')));
+     string src=Path.Combine(bundle.Root,"payload",e.Path.Replace('/',Path.DirectorySeparatorChar));string dst=Full(Path.Combine(target,e.Path.Replace('/',Path.DirectorySeparatorChar)));
      if(!Within(dst,target))throw new InvalidOperationException("Destino fuera del programa.");
      // Checked both before and after the directories are created, so a link made in between is
      // still found.

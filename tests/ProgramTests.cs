@@ -1,20 +1,20 @@
-using System;
-using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace DralaNix.Tests {
 public class ProgramTests {
- internal static string Here=AppDomain.CurrentDomain.BaseDirectory;
- // Runs a program to its end and gives its exit code, stdout and stderr.
- internal static int Run(string file,string args,out string stdout,out string stderr){
-  ProcessStartInfo info=new ProcessStartInfo(file,args){UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true};
-  using(Process p=Process.Start(info)){var err=p.StandardError.ReadToEndAsync();stdout=p.StandardOutput.ReadToEnd();stderr=err.Result;p.WaitForExit();return p.ExitCode;}
- }
  [Fact] public void AnyOtherArgumentIsRefusedWithExit2(){
   string stdout,stderr;
-  Assert.Equal(2,Run("mono","\""+Path.Combine(Here,"Setup.exe")+"\" --bogus",out stdout,out stderr));
+  Assert.Equal(2,Sample.Setup("--bogus",out stdout,out stderr));
   Assert.Equal("InvalidOperationException: Argumento no admitido. Use --verify-only para comprobar sin instalar.\n",stderr);
+ }
+ [Fact] public void VerifyOnlyPrintsOneJsonLineOrRefuses(){
+  string dir=Sample.Lay(),stdout,stderr;long bytes=Directory.GetFiles(Path.Combine(dir,"payload"),"*",SearchOption.AllDirectories).Sum(f=>new FileInfo(f).Length);
+  Assert.Equal(0,Sample.Setup("--verify-only \""+dir+"\"",out stdout,out stderr));
+  Assert.Equal("{\"ok\":true,\"files\":10,\"bytes\":"+bytes+",\"identity_verified\":false,\"installed\":false}\n",stdout);
+  Assert.Equal(2,Sample.Setup("--verify-only \""+Path.Combine(dir,"payload")+"\"",out stdout,out stderr));
+  Assert.Equal("InvalidOperationException: Falta un manifiesto válido.\n",stderr);
  }
 }
 }
