@@ -33,7 +33,7 @@ public class SafetyTests {
   Assert.Equal("runtime/python.exe",Safety.Relative("runtime/python.exe"));
  }
  [Fact] public void TargetMustBeANewFolderUnderPrograms(){
-  string programs=Safety.ProgramsRoot(),existing=Path.Combine(programs,"setup-test-"+Guid.NewGuid().ToString("N")),fresh=existing+"-new";
+  string programs=Safety.ProgramsRoot(),existing=Sample.Unique(programs),fresh=existing+"-new";
   Assert.False(Safety.Within(Path.Combine(programs+"2","x"),programs));
   Assert.True(Safety.Within(fresh,programs));
   Refused(()=>Safety.ValidateTarget(programs),"LocalAppData");
@@ -45,7 +45,7 @@ public class SafetyTests {
   finally{Directory.Delete(existing);}
  }
  [Fact] public void InstallCopiesEveryFileAndReportsProgress(){
-  string dir=Sample.Lay(),target=Path.Combine(Safety.ProgramsRoot(),"setup-test-"+Guid.NewGuid().ToString("N"));List<int> steps=new List<int>();
+  string dir=Sample.Lay(),target=Sample.Unique(Safety.ProgramsRoot());List<int> steps=new List<int>();
   try{
    Bundle bundle=Safety.Verify(dir);Safety.Install(bundle,target,steps.Add);
    foreach(BundleEntry e in bundle.Files)Assert.Equal(File.ReadAllBytes(Path.Combine(dir,"payload",e.Path)),File.ReadAllBytes(Path.Combine(target,e.Path)));
@@ -54,7 +54,7 @@ public class SafetyTests {
   }finally{Directory.Delete(target,true);}
  }
  [Fact] public void AFileChangedAfterVerifyStopsTheInstallAndTheLaunch(){
-  string dir=Sample.Lay(),target=Path.Combine(Safety.ProgramsRoot(),"setup-test-"+Guid.NewGuid().ToString("N"));
+  string dir=Sample.Lay(),target=Sample.Unique(Safety.ProgramsRoot());
   try{
    Bundle bundle=Safety.Verify(dir);File.AppendAllText(Path.Combine(dir,"payload","launch_installed.py"),"#");
    Refused(()=>Safety.Install(bundle,target,null),"La copia no coincide: launch_installed.py");

@@ -7,10 +7,10 @@ namespace DralaNix.Tests {
 // Test helpers: sample bundles laid by stubs/bundle.sh, and programs run to their end.
 internal static class Sample {
  internal static string Here=AppDomain.CurrentDomain.BaseDirectory;
- internal static string Temp(){return Path.Combine(Path.GetTempPath(),"setup-test-"+Guid.NewGuid().ToString("N"));}
+ internal static string Unique(string parent){return Path.Combine(parent,"setup-test-"+Guid.NewGuid().ToString("N"));}
  // Lays a sample bundle in dir (a new temporary folder when none is given) and gives the folder.
  internal static string Lay(string dir=null){
-  dir=dir??Temp();string stdout,stderr;
+  dir=dir??Unique(Path.GetTempPath());string stdout,stderr;
   if(Run("bash","\""+Path.GetFullPath(Path.Combine(Here,"..","..","..","..","stubs","bundle.sh"))+"\" \""+dir+"\"",out stdout,out stderr)!=0)throw new Exception(stderr);
   return dir;
  }

@@ -14,7 +14,7 @@ public class SetupFormTests {
  static void Wait(Func<bool> done){Stopwatch w=Stopwatch.StartNew();while(!done()&&w.Elapsed.TotalSeconds<60){Application.DoEvents();Thread.Sleep(20);}Assert.True(done());}
  [Fact] public void TheWindowVerifiesInstallsAndOpensTheInitialConfiguration(){
   Sample.Lay(Sample.Here);
-  string fresh=Path.Combine(Safety.ProgramsRoot(),"setup-test-"+Guid.NewGuid().ToString("N")),existing=fresh+"-existing";Directory.CreateDirectory(existing);
+  string fresh=Sample.Unique(Safety.ProgramsRoot()),existing=fresh+"-existing";Directory.CreateDirectory(existing);
   using(SetupForm form=new SetupForm())try{
    form.Show();List<Control> controls=All(form).ToList();
    Func<string,Button> button=text=>controls.OfType<Button>().Single(b=>b.Text==text);
