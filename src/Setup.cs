@@ -126,8 +126,8 @@ internal static class Safety {
  /// </summary>
  public static string Quote(string value){if(value.IndexOf('"')>=0)throw new InvalidOperationException("Comillas no válidas en una ruta.");return "\""+value+"\"";}
  public static void LaunchWizard(string root){
-   string python=Path.Combine(root,"runtime","pythonw.exe"),boot=Path.Combine(root,"launch_installed.py");if(File.Exists(Path.Combine(root,".obravik-installer-incomplete")))throw new InvalidOperationException("La copia del programa no terminó.");NoReparse(python);NoReparse(boot);
-   ProcessStartInfo info=new ProcessStartInfo(python,Quote(boot)+" install");info.WorkingDirectory=root;info.UseShellExecute=false;Process.Start(info);
+   string python=Path.Combine(root,"runtime","pythonw.exe"),script=Path.Combine(root,"launch_installed.py");if(File.Exists(Path.Combine(root,".obravik-installer-incomplete")))throw new InvalidOperationException("La copia del programa no terminó.");NoReparse(python);NoReparse(script);
+   ProcessStartInfo info=new ProcessStartInfo(python,Quote(script)+" install");info.WorkingDirectory=root;info.UseShellExecute=false;Process.Start(info);
  }
 }
 internal class SetupForm : Form {
