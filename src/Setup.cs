@@ -164,7 +164,7 @@ internal class SetupForm : Form {
      else status.Text="Integridad verificada: "+verified.Files.Count+" archivos. Esto no certifica identidad del editor ni ausencia de malware.";};
    // Closing the window is blocked while the worker runs, so a copy is never left half done by
    // closing it.
-   FormClosingEventHandler guard=null;guard=delegate(object sender,FormClosingEventArgs args){if(worker.IsBusy){args.Cancel=true;status.Text="Espere a que termine la verificación/copia para cerrar.";}};
+   FormClosingEventHandler guard=delegate(object sender,FormClosingEventArgs args){if(worker.IsBusy){args.Cancel=true;status.Text="Espere a que termine la verificación/copia para cerrar.";}};
    FormClosing+=guard;
    // Added after the status handler, so it runs second and removes the close guard once the work
    // ends.
@@ -181,7 +181,7 @@ internal static class Program {
     if(args.Length>0&&args[0]=="--verify-only"){string root=args.Length>1?args[1]:AppDomain.CurrentDomain.BaseDirectory;Bundle v=Safety.Verify(root);Console.WriteLine("{\"ok\":true,\"files\":"+v.Files.Count+",\"bytes\":"+v.Bytes+",\"identity_verified\":false,\"installed\":false}");return 0;}
     if(args.Length>0)throw new InvalidOperationException("Argumento no admitido. Use --verify-only para comprobar sin instalar.");
     Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new SetupForm());return 0;
-  }catch(Exception e){string message=e.Message;if(args.Length>0){Console.Error.WriteLine(e.GetType().Name+": "+message);return 2;}MessageBox.Show(message,Safety.Product,MessageBoxButtons.OK,MessageBoxIcon.Error);return 2;}
+  }catch(Exception e){if(args.Length>0){Console.Error.WriteLine(e.GetType().Name+": "+e.Message);return 2;}MessageBox.Show(e.Message,Safety.Product,MessageBoxButtons.OK,MessageBoxIcon.Error);return 2;}
  }
 }
 }
